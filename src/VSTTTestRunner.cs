@@ -130,9 +130,8 @@ namespace TestDriven.VisualStudioTestTools
 				{
 					switch(outcome)
 					{
-						// With errorInfo present, outcome codes 0 and 4 are reported as skipped
-						// and every other code as failed.
-						case 0:
+						// With errorInfo present, outcome code 4 (inconclusive) is reported as
+						// skipped and every other code, Error (0) included, as failed.
 						case 4:
 							result.State = TestDriven.Framework.TestState.Skipped;
 							break;
@@ -195,10 +194,18 @@ namespace TestDriven.VisualStudioTestTools
 			Resolver r = new Resolver(wd, Path.Combine(wd, @"PublicAssemblies"), Path.Combine(wd, @"PrivateAssemblies"));
 			AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(r.CurrentDomain_AssemblyResolve);
 			
-			Assembly a = Assembly.LoadFrom(exeFile);
-			// MSTest runs inside this process, with the argument array passed as Main's single
-			// parameter.
-			return (int)a.EntryPoint.Invoke(null, new object[]{args});
+			try
+			{
+				Assembly a = Assembly.LoadFrom(exeFile);
+				// MSTest runs inside this process, with the argument array passed as Main's single
+				// parameter.
+				return (int)a.EntryPoint.Invoke(null, new object[]{args});
+			}
+			finally
+			{
+				// The handler is detached again so that runs in the same process don't pile them up.
+				AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(r.CurrentDomain_AssemblyResolve);
+			}
 		}
 
 		class Resolver

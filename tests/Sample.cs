@@ -1,4 +1,5 @@
 // The sample that the tests hand to the runner.
+using System;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 
 namespace Sample
@@ -37,6 +38,20 @@ namespace Sample
 		public void Unsure()
 		{
 			Assert.Inconclusive("not known");
+		}
+	}
+
+	[TestClass]
+	public class NoSetup
+	{
+		public NoSetup()
+		{
+			throw new InvalidOperationException("no setup");
+		}
+
+		[TestMethod]
+		public void Runs()
+		{
 		}
 	}
 }

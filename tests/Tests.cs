@@ -42,16 +42,17 @@ public class VsttTestRunnerTests : ITestListener
 		Hashtable byName = new Hashtable();
 		foreach (TestResult result in results)
 		{
-			Assert.Equal(5, result.TotalTests);
+			Assert.Equal(6, result.TotalTests);
 			byName[result.Name] = result;
 		}
 		Assert.Equal(TestState.Passed, ((TestResult)byName["Sample.Calc.Adds"]).State);
 		Assert.Equal(TestState.Skipped, ((TestResult)byName["Sample.CalcExtra.Unsure"]).State);
+		Assert.Equal(TestState.Failed, ((TestResult)byName["Sample.NoSetup.Runs"]).State);
 		TestResult failed = (TestResult)byName["Sample.CalcExtra.Fails"];
 		Assert.Equal(TestState.Failed, failed.State);
 		Assert.Contains("broken", failed.Message);
 		Assert.Contains("Sample.CalcExtra.Fails", failed.StackTrace);
-		Assert.Equal("Sample.Calc.Adds Sample.Calc.AddsTwice Sample.CalcExtra.Fails Sample.CalcExtra.Unsure SampleMore.Other.Passes", Names());
+		Assert.Equal("Sample.Calc.Adds Sample.Calc.AddsTwice Sample.CalcExtra.Fails Sample.CalcExtra.Unsure Sample.NoSetup.Runs SampleMore.Other.Passes", Names());
 	}
 
 	[Fact]
@@ -74,9 +75,9 @@ public class VsttTestRunnerTests : ITestListener
 		Assert.Equal(TestRunState.OK, runner.RunNamespace(this, assembly, "SampleMore"));
 		Assert.Equal("SampleMore.Other.Passes", Names());
 		runner.RunNamespace(this, assembly, null);
-		Assert.Equal(5, Names().Split(' ').Length);
+		Assert.Equal(6, Names().Split(' ').Length);
 		runner.RunNamespace(this, assembly, "");
-		Assert.Equal(5, Names().Split(' ').Length);
+		Assert.Equal(6, Names().Split(' ').Length);
 	}
 
 	[Fact]

@@ -52,14 +52,19 @@ class MSTest
 					continue;
 				add(add(add(tests, "value"), "testMethod"), "name").InnerText = name;
 				XmlNode result = add(root, "UnitTestResult");
-				int outcome = 10;
+				// A test whose class cannot be created ends with the Error outcome, 0.
+				int outcome = 0;
 				try
 				{
-					method.Invoke(Activator.CreateInstance(type), null);
+					object test = Activator.CreateInstance(type);
+					outcome = 1;
+					method.Invoke(test, null);
+					outcome = 10;
 				}
 				catch (TargetInvocationException e)
 				{
-					outcome = e.InnerException is AssertInconclusiveException ? 4 : 1;
+					if (e.InnerException is AssertInconclusiveException)
+						outcome = 4;
 					XmlNode errorInfo = add(result, "errorInfo");
 					add(errorInfo, "message").InnerText = e.InnerException.Message;
 					add(errorInfo, "stackTrace").InnerText = e.InnerException.StackTrace;
