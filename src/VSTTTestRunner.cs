@@ -112,17 +112,17 @@ namespace TestDriven.VisualStudioTestTools
 			doc.XmlResolver = null;
 			doc.Load(resultsFile);
 
-			XmlNodeList xun = doc.SelectNodes("Tests/TestRun/tests/value/testMethod");
-			XmlNodeList xur = doc.SelectNodes("Tests/UnitTestResult");
-			for (int f = 0; f < xun.Count; f++)
+			XmlNodeList testMethods = doc.SelectNodes("Tests/TestRun/tests/value/testMethod");
+			XmlNodeList unitTestResults = doc.SelectNodes("Tests/UnitTestResult");
+			for (int f = 0; f < testMethods.Count; f++)
 			{
 				TestDriven.Framework.TestResult result = new TestDriven.Framework.TestResult();
-				XmlNode xn = xun[f];
+				XmlNode xn = testMethods[f];
 				result.Name = xn.SelectSingleNode("name").InnerText;
 								
 				// Results are paired with test methods by position, so this assumes both lists
 				// have the same order and count.
-				XmlNode r =  xur[f];
+				XmlNode r =  unitTestResults[f];
 				XmlNode o = r.SelectSingleNode("outcome/value__");
 				int outcome = int.Parse(o.InnerText);
 				XmlNode e = r.SelectSingleNode("errorInfo");
@@ -139,18 +139,18 @@ namespace TestDriven.VisualStudioTestTools
 							result.State = TestDriven.Framework.TestState.Failed;
 							break;
 					}
-					XmlNode wm = e.SelectSingleNode("message");
-					if (wm != null)
-						result.Message = wm.InnerText;
-					XmlNode ws = e.SelectSingleNode("stackTrace");
-					if (ws != null)
-						result.StackTrace = ws.InnerText;
+					XmlNode message = e.SelectSingleNode("message");
+					if (message != null)
+						result.Message = message.InnerText;
+					XmlNode stackTrace = e.SelectSingleNode("stackTrace");
+					if (stackTrace != null)
+						result.StackTrace = stackTrace.InnerText;
 				}
 				else
 					result.State = TestDriven.Framework.TestState.Passed;
 				
 				// Every result carries the same total, the number of test method nodes.
-				result.TotalTests = xun.Count;
+				result.TotalTests = testMethods.Count;
 				testListener.TestFinished(result);	
 			}
 
@@ -222,25 +222,24 @@ namespace TestDriven.VisualStudioTestTools
 				// Only the simple name is used, so version and culture are ignored.
 				string name = args.Name.Split(new char[]{','})[0];
 
-				string wh = null;
+				string assemblyFile = null;
 				foreach (string dir in dirs)
 				{
 				    string f = Path.Combine(dir, name + ".dll");
 					if (File.Exists(f))
 					{
-						wh = f;
+						assemblyFile = f;
 						break;
 					}
 				}
 
-				if (wh == null)
+				if (assemblyFile == null)
 				{
 					Console.WriteLine("Couldn't find " + args.Name);
 					return null;
 				}
 				
-				Assembly a = Assembly.LoadFrom(wh);
-				return a;
+				return Assembly.LoadFrom(assemblyFile);
 			}
 		}
 		
